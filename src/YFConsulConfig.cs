@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Text;
@@ -20,7 +21,7 @@ namespace GARMENIA.Consul
         /// <summary>
         /// 缓存
         /// </summary>
-        private static Dictionary<string, string> consulconfig = new Dictionary<string, string>();
+        private static ConcurrentDictionary<string, string> consulconfig = new ConcurrentDictionary<string, string>();
 
         /// <summary>
         /// 默认key
@@ -168,28 +169,31 @@ namespace GARMENIA.Consul
             // Consul are never picked up.
             if (!consulconfig.ContainsKey(defaultKey))
             {
-                var client = new ConsulClient(x => x.Address = new Uri($"http://{_ConsulService.IP}:{_ConsulService.Port}"));
-                // A new client is built per cache miss, and concurrent misses for one key may each
-                // fetch before either caches.
-                var result = await client.KV.Get(defaultKey);
+                QueryResult<KVPair> result;
+                using (var client = new ConsulClient(x => x.Address = new Uri($"http://{_ConsulService.IP}:{_ConsulService.Port}")))
+                {
+                    // A new client is built per cache miss and disposed after its fetch, and
+                    // concurrent misses for one key may each fetch before either caches.
+                    result = await client.KV.Get(defaultKey);
+                }
                 // A missing key returns null and is not cached, so it is fetched again on every
                 // call.
                 if (result == null || result.Response == null)
                     return null;
                 string _value = Encoding.UTF8.GetString(result.Response.Value);
-                // Writes are locked, but the unlocked reads above can run while another thread
-                // adds to the dictionary.
+                // Writes are locked; the unlocked reads above are safe beside them, as the cache is
+                // a concurrent dictionary.
                 lock (lockobj)
                 {
                     // Another thread may have cached this key after the check above, so overwrite
-                    // instead of Add throwing on a duplicate.
+                    // it instead of adding a duplicate.
                     if (consulconfig.ContainsKey(defaultKey))
                     {
                         consulconfig[defaultKey] = _value;
                     }
                     else
                     {
-                        consulconfig.Add(defaultKey, _value);
+                        consulconfig.TryAdd(defaultKey, _value);
                     }
                 }
             }

@@ -1,6 +1,8 @@
 using System;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using GARMENIA.Consul.Entity;
@@ -120,6 +122,10 @@ namespace GARMENIA.Consul.Tests
             Assert.Null(await _agent.Reader.GetConfigAsync<AppConfig>("APPConfig", "Blank"));
             Assert.Null(await _agent.Reader.GetConfigAsync("APPConfig:Missing", "Present"));
             Assert.Null(await _agent.Reader.GetConfigAsync<AppConfig>("Missing", "Present"));
+            // Each lookup's client closes its connection to the agent once the fetch is done.
+            var open = IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections()
+                .Count(c => c.RemoteEndPoint.Port == _agent.Port && c.State == TcpState.Established);
+            Assert.Equal(0, open);
         }
 
         [Fact]

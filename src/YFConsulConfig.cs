@@ -55,7 +55,7 @@ namespace GARMENIA.Consul
         /// <param name="key">要获取的key 例如(APPConfig:Appkey)</param>
         /// <param name="defaultKey">要获取的默认配置地址（默认使用YFSetting）</param>
         [Obsolete("方法过时，请使用Host.CreateDefaultBuilder(args).UseConsulSettingDefault()注册使用默认的IConfiguration")]
-        public async Task<T> GetConfigAsync <T>(string key, string defaultKey = null) where T : class {
+        public async Task<T> GetConfigAsync<T>(string key, string defaultKey = null) where T : class {
             if (string.IsNullOrWhiteSpace(key)) 
                 throw new ArgumentNullException();
             defaultKey = string.IsNullOrWhiteSpace(defaultKey) ? _DefaultKey : defaultKey;

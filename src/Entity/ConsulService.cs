@@ -3,7 +3,7 @@ namespace GARMENIA.Consul.Entity
     /// <summary>
     /// Host and port used to build the HTTP address of the Consul agent.
     /// </summary>
-    public  class ConsulService
+    public class ConsulService
     {
         public string IP { get; set; }
 

@@ -1,5 +1,3 @@
-using System;
-
 namespace GARMENIA.Consul.Entity
 {
     public class HealthService
